@@ -2,6 +2,10 @@ using System.Collections.Generic;
 
 namespace Banklycs
 {
+    public class SongCatalogItem {
+        public string filename { get; set; } = ""; public string pro { get; set; } = ""; public string title { get; set; } = "";
+        public string artist { get; set; } = ""; public string category { get; set; } = ""; public string search_index { get; set; } = "";
+    }
     public class LyricsGroup { public string header { get; set; } = ""; public List<List<string>> slides { get; set; } = new(); }
     public class LyricsResponse {
         public string filename { get; set; } = ""; public string title { get; set; } = "";

@@ -8,6 +8,8 @@ using Microsoft.Data.Sqlite;
 using Pro.SerializationInterop.RVProtoData;
 using Banklycs;
 
+namespace Banklycs;
+
 internal partial class Program
 {
     private static Template.Types.Slide s_baseSlideTemplate = null;

@@ -9,6 +9,8 @@ using Google.Protobuf;
 using Microsoft.Data.Sqlite;
 using Banklycs;
 
+namespace Banklycs;
+
 /// <summary>
 /// Escrita transacional: grava em temporário no mesmo diretório e renomeia.
 /// </summary>
