@@ -366,7 +366,7 @@ internal partial class Program
         var errors = errorQueue.ToList();
         if (errors.Count > 0)
         {
-            string errLog = Path.Combine(rootPath, "Engine", "last_errors.txt");
+            string errLog = Path.Combine(rootPath, "engine", "last_errors.txt");
             File.WriteAllLines(errLog, errors, System.Text.Encoding.UTF8);
             Console.WriteLine($"  [WARNING] {errors.Count} file GAGAL dikompilasi (yang lain tetap diproses). Detail: {errLog}");
             foreach (var e in errors.Take(10)) Console.WriteLine($"    - {e}");
@@ -410,7 +410,7 @@ internal partial class Program
         if (proRootDir != null && isFullRebuild)
         {
             Console.WriteLine("\n[3/3] Membersihkan Playlist ProPresenter (HANYA pada REBUILD Penuh)...");
-            string playlistLibrary = Path.Combine(proRootDir, @"Playlists\Library");
+            string playlistLibrary = Path.Combine(proRootDir, "Playlists", "Library");
             if (File.Exists(playlistLibrary) || Directory.Exists(Path.GetDirectoryName(playlistLibrary)))
                 ClearPlaylists(playlistLibrary);
         }
@@ -566,7 +566,7 @@ internal partial class Program
             if (!Directory.Exists(proBanksDir))
                 proBanksDir = Path.Combine(workspaceRoot, "PRO"); // fallback legacy terakhir
 
-            string playlistDocPath = Path.Combine(proDir, @"Playlists\Library");
+            string playlistDocPath = Path.Combine(proDir, "Playlists", "Library");
             CreatePlaylist(playlistDocPath, request.Name, request.Songs, proBanksDir);
         }
         catch (Exception ex)
