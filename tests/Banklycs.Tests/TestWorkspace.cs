@@ -47,7 +47,7 @@ public sealed class TestWorkspace : IDisposable
         cmd.ExecuteNonQuery();
         foreach (var (filename, title, content) in songs)
         {
-            cmd.CommandText = "INSERT INTO songs (filename, title, artist, category, content) VALUES ($f, $t, '', 'ID', $c);";
+            cmd.CommandText = "INSERT INTO songs (filename, title, artist, category, content) VALUES ($f, $t, '', '', $c);";
             cmd.Parameters.Clear();
             cmd.Parameters.AddWithValue("$f", filename);
             cmd.Parameters.AddWithValue("$t", title);

@@ -202,8 +202,8 @@ public partial class MainWindow : Window
             if (!res.IsSuccessStatusCode) return;
             using var stream = await res.Content.ReadAsStreamAsync();
             using var doc = await System.Text.Json.JsonDocument.ParseAsync(stream);
-            if (!doc.RootElement.GetProperty("update_available").GetBoolean()) return;
-            string? latest = doc.RootElement.TryGetProperty("latest_version", out var latestEl)
+            if (!doc.RootElement.GetProperty("has_update").GetBoolean()) return;
+            string? latest = doc.RootElement.TryGetProperty("remote", out var latestEl)
                 ? latestEl.GetString()
                 : null;
             Dispatcher.Invoke(() =>

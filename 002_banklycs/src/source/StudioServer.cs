@@ -336,9 +336,9 @@ public static class StudioServer
     private static bool AppAutoCheck = true;
     private static bool DbAutoCheck = true;
     private static bool ProtectUserEdits = true;
-    private const string AppReleaseApiUrl =
+    private static string AppReleaseApiUrl => Environment.GetEnvironmentVariable("BANKLYCS_RELEASE_API_URL") is { } releaseUrl && !string.IsNullOrWhiteSpace(releaseUrl) ? releaseUrl :
         "https://api.github.com/repos/ixtenex/banklycs/releases/latest";
-    private const string DbManifestRemoteUrl =
+    private static string DbManifestRemoteUrl => Environment.GetEnvironmentVariable("BANKLYCS_DB_MANIFEST_URL") is { } manifestUrl && !string.IsNullOrWhiteSpace(manifestUrl) ? manifestUrl :
         "https://raw.githubusercontent.com/ixtenex/banklycs/master/database/db_manifest.json";
     private static readonly System.Net.Http.HttpClient UpdateHttp =
         new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(15) };
