@@ -26,6 +26,7 @@ public sealed class ServerFixture : IDisposable
         Workspace.AddSongs(("Kasih Setia.txt", "Kasih Setia", "Dari database"), ("Lagu Baru.txt", "Lagu Baru", "VERSE\nBaris baru"),
             ("Dijaga.txt", "Dijaga", "Jangan ditimpa"), ("KJ 10 - Pujilah.txt", "KJ 10 Pujilah", "Pujilah"));
         Workspace.WriteTxt("Hanya Txt", "CHORUS\nDari berkas txt");
+        CopyDirectory(TestWorkspace.RepoPath("002_banklycs", "src", "banklycs", "app"), Workspace.PathIn("app"));
         Directory.CreateDirectory(Workspace.PathIn("tools", "fonts"));
         File.WriteAllBytes(Workspace.PathIn("tools", "fonts", "CMGSans-Bold.ttf"), Array.Empty<byte>());
 

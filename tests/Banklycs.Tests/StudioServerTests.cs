@@ -50,6 +50,18 @@ public class StudioServerTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task The_console_page_and_its_script_are_served_from_app_and_nothing_outside_it()
+    {
+        using var page = await _server.Send(HttpMethod.Get, "/");
+        using var script = await _server.Send(HttpMethod.Get, "/app.js");
+
+        Assert.Contains("<script src=\"app.js\"", await page.Content.ReadAsStringAsync());
+        Assert.Equal("application/javascript", script.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("/api/inject", await script.Content.ReadAsStringAsync());
+        Assert.Equal(404, (await _server.Get("/%2e%2e/engine/ThemeTemplate")).status);
+    }
+
+    [Fact]
     public async Task Songs_match_every_term_filter_by_category_and_honour_the_limit()
     {
         var (_, byTerms) = await _server.Get("/api/songs?q=pujilah%20kj");
