@@ -116,7 +116,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
     {
         Assert.Equal(200, (await _server.Json(HttpMethod.Post, "/api/inject", new { songs = new[] { "Dijaga" } }, Inject)).status);
         var pro = Path.Combine(Ws.Banks, "Dijaga.pro");
-        Assert.Equal(200, (await _server.Json(HttpMethod.Post, "/api/inject", new { songs = new[] { "Dijaga" } }, Inject)).status);
+        Assert.Equal(0, (await _server.Json(HttpMethod.Post, "/api/inject", new { songs = new[] { "Dijaga" } }, Inject)).body.GetProperty("preserved_count").GetInt32());
         File.AppendAllText(pro, "suntingan");
         var edited = File.ReadAllBytes(pro);
 
