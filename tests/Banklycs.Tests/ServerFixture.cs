@@ -26,8 +26,7 @@ public sealed class ServerFixture : IDisposable
             ("Dijaga.txt", "Dijaga", "Jangan ditimpa"), ("KJ 10 - Pujilah.txt", "KJ 10 Pujilah", "Pujilah"));
         Workspace.WriteTxt("Hanya Txt", "CHORUS\nDari berkas txt");
         CopyDirectory(TestWorkspace.RepoPath("002_banklycs", "src", "banklycs", "app"), Workspace.PathIn("app"));
-        Directory.CreateDirectory(Workspace.PathIn("tools", "fonts"));
-        File.WriteAllBytes(Workspace.PathIn("tools", "fonts", "CMGSans-Bold.ttf"), Array.Empty<byte>());
+        CopyDirectory(TestWorkspace.RepoPath("002_banklycs", "src", "banklycs", "tools", "fonts"), Workspace.PathIn("tools", "fonts"));
 
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         probe.Start();

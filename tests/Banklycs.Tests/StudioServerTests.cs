@@ -23,16 +23,6 @@ public class StudioServerTests : IClassFixture<ServerFixture>
         return (long)cmd.ExecuteScalar()!;
     }
 
-    private void AddRow(string databasePath, string filename)
-    {
-        using var conn = new SqliteConnection($"Data Source={databasePath};Pooling=False");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "INSERT INTO songs (filename, title, artist, category, content) VALUES ($f, $f, '', 'ID', 'Baris');";
-        cmd.Parameters.AddWithValue("$f", filename);
-        cmd.ExecuteNonQuery();
-    }
-
     private string[] PlaylistNames() => File.Exists(Ws.PlaylistLibrary)
         ? PlaylistDocument.Parser.ParseFrom(File.ReadAllBytes(Ws.PlaylistLibrary)).RootNode.Playlists.Playlists.Select(p => p.Name).ToArray()
         : Array.Empty<string>();
@@ -215,7 +205,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
     [Fact]
     public async Task Reload_picks_up_a_row_added_to_the_database()
     {
-        AddRow(_server.DatabasePath, "Dimuat Ulang.txt");
+        TestWorkspace.AddSongs(_server.DatabasePath, ("Dimuat Ulang.txt", "Dimuat Ulang", "Baris"));
 
         var (_, body) = await _server.Json(HttpMethod.Post, "/api/reload");
 
@@ -242,7 +232,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
         File.WriteAllText(Ws.PathIn("database", "db_manifest.json"), "{\"version\": \"2026-01-01T00:00:00Z\"}");
         var newDb = Ws.PathIn("baru.db");
         File.Copy(_server.DatabasePath, newDb);
-        AddRow(newDb, "Dari Pembaruan.txt");
+        TestWorkspace.AddSongs(newDb, ("Dari Pembaruan.txt", "Dari Pembaruan", "Baris"));
         var bytes = File.ReadAllBytes(newDb);
         _server.Served["banklycs.db"] = bytes;
         string Manifest(string sha) => JsonSerializer.Serialize(new { version = "2026-06-01T00:00:00Z", sha256 = sha, size = bytes.Length, url = _server.UpdateServerUrl + "banklycs.db" });

@@ -38,9 +38,12 @@ public sealed class TestWorkspace : IDisposable
     public void WriteTxt(string name, string content) => File.WriteAllText(PathIn("database", "txt", name + ".txt"), content);
 
     /// <summary>Makes database/banklycs.db from database/schema.sql and adds the songs (filename, title, content).</summary>
-    public void AddSongs(params (string filename, string title, string content)[] songs)
+    public void AddSongs(params (string filename, string title, string content)[] songs) => AddSongs(PathIn("database", "banklycs.db"), songs);
+
+    /// <summary>Makes the database at the path from database/schema.sql where it is missing, and adds the songs.</summary>
+    public static void AddSongs(string databasePath, params (string filename, string title, string content)[] songs)
     {
-        using var conn = new SqliteConnection($"Data Source={PathIn("database", "banklycs.db")};Pooling=False");
+        using var conn = new SqliteConnection($"Data Source={databasePath};Pooling=False");
         conn.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = File.ReadAllText(RepoPath("002_banklycs", "src", "banklycs", "database", "schema.sql"));
