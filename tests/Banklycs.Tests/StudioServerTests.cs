@@ -260,5 +260,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
     {
         Assert.Equal(405, (await _server.Get("/api/inject")).status);
         Assert.Equal(403, (await _server.Json(HttpMethod.Get, "/api/status", null, ("Origin", "http://contoh.example"))).status);
+        Assert.Equal(403, (await _server.Json(HttpMethod.Get, "/api/status", null, ("Origin", "http://127.0.0.1.contoh.example"))).status);
+        Assert.Equal(200, (await _server.Json(HttpMethod.Get, "/api/status", null, ("Origin", "http://localhost:5050"))).status);
     }
 }

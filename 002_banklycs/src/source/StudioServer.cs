@@ -678,8 +678,8 @@ public static class StudioServer
         // Origin Filtering (Anti cross-origin dari luar aplikasi)
         string origin = req.Headers["Origin"] ?? "";
         if (!string.IsNullOrEmpty(origin) &&
-            !origin.StartsWith("http://127.0.0.1", StringComparison.OrdinalIgnoreCase) &&
-            !origin.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
+            !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.Scheme == Uri.UriSchemeHttp &&
+              originUri.Host is "127.0.0.1" or "localhost"))
         {
             try
             {
