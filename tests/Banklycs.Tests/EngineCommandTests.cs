@@ -1,3 +1,4 @@
+using Google.Protobuf;
 using Pro.SerializationInterop.RVProtoData;
 using Xunit;
 
@@ -7,6 +8,16 @@ public class EngineCommandTests
 {
     private static Presentation ReadPro(string path) => Presentation.Parser.ParseFrom(File.ReadAllBytes(path));
     private static PlaylistDocument ReadPlaylists(string path) => PlaylistDocument.Parser.ParseFrom(File.ReadAllBytes(path));
+
+    /// <summary>Puts a ProPresenter theme whose "Lyric - Praise" slide holds the RTF, or no element when it is null.</summary>
+    private static void WriteTheme(TestWorkspace ws, string? rtf)
+    {
+        var slide = new Template.Types.Slide { Name = "Lyric - Praise", BaseSlide = new Slide() };
+        if (rtf != null) slide.BaseSlide.Elements.Add(new Slide.Types.Element { Element_ = new Graphic { Text = new Graphic.Types.Text { RtfData = ByteString.CopyFromUtf8(rtf) } } });
+        var theme = Directory.CreateDirectory(Path.Combine(ws.ProPresenter, "Themes", "Banklycs")).FullName;
+        File.WriteAllBytes(Path.Combine(theme, "Theme"), new Template.Types.Document { Slides = { slide } }.ToByteArray());
+        Program.ResetThemeCache();
+    }
 
     [Fact]
     public void Compile_builds_pro_files_then_skips_unchanged_recompiles_changed_and_removes_orphans()
@@ -50,6 +61,18 @@ public class EngineCommandTests
         Assert.Equal(1, exit);
         Assert.True(File.Exists(Path.Combine(ws.Banks, "Baik.pro")));
         Assert.StartsWith("Rusak.txt => ", File.ReadAllText(ws.PathIn("engine", "last_errors.txt")));
+    }
+
+    [Fact]
+    public void Compile_reads_non_bold_from_a_theme_slide_with_a_colour_table()
+    {
+        using var ws = new TestWorkspace();
+        WriteTheme(ws, @"{\rtf1\ansi{\fonttbl\f0\fnil Arial;}{\colortbl;\red255\green255\blue255;}\f0\b0\fs100 Lirik}");
+        ws.WriteTxt("Lagu", "Baris");
+
+        TestWorkspace.RunMain(ws.Root, ws.ProPresenter, "--compile");
+
+        Assert.Contains(@"\b0\i0", TestWorkspace.RtfOf(Path.Combine(ws.Banks, "Lagu.pro")));
     }
 
     [Fact]

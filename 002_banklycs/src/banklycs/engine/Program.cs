@@ -962,7 +962,7 @@ internal partial class Program
             var fontMatch = System.Text.RegularExpressions.Regex.Match(rtf, @"\\fonttbl\\f0\\fnil\s+([^;]+);");
             if (fontMatch.Success) font = fontMatch.Groups[1].Value.Trim();
 
-            var boldMatch = System.Text.RegularExpressions.Regex.Match(rtf, @"\\b(\d*)");
+            var boldMatch = System.Text.RegularExpressions.Regex.Match(rtf, @"\\b(\d*)(?![a-z])");
             if (boldMatch.Success) bold = string.IsNullOrEmpty(boldMatch.Groups[1].Value) || boldMatch.Groups[1].Value != "0";
 
             var fsMatch = System.Text.RegularExpressions.Regex.Match(rtf, @"\\fs(\d+)");
