@@ -61,6 +61,14 @@ public class EngineCommandTests
         Assert.Equal(1, exit);
         Assert.True(File.Exists(Path.Combine(ws.Banks, "Baik.pro")));
         Assert.StartsWith("Rusak.txt => ", File.ReadAllText(ws.PathIn("engine", "last_errors.txt")));
+
+        ws.WriteTxt("Baik", "Sesudah");
+        WriteTheme(ws, null);
+        Assert.Equal(1, TestWorkspace.RunMain(ws.Root, ws.ProPresenter, "--compile").exitCode);
+        Directory.Delete(Path.Combine(ws.ProPresenter, "Themes"), true);
+        Program.ResetThemeCache();
+        TestWorkspace.RunMain(ws.Root, ws.ProPresenter, "--compile");
+        Assert.Contains("Sesudah", TestWorkspace.RtfOf(Path.Combine(ws.Banks, "Baik.pro")));
     }
 
     [Fact]

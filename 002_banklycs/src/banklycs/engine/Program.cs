@@ -355,6 +355,7 @@ internal partial class Program
             catch (Exception ex)
             {
                 // Isolasi per-lagu: satu file rusak TIDAK menghentikan kompilasi yang lain
+                lock (manifestLock) newManifest.Remove(Path.GetFileNameWithoutExtension(f));
                 errorQueue.Enqueue($"{Path.GetFileName(f)} => {ex.Message}");
             }
 
