@@ -38,12 +38,12 @@ public class EngineCommandTests
         var library = Library.Parser.ParseFrom(File.ReadAllBytes(Path.Combine(ws.ProPresenter, "Libraries", "Library")));
         Assert.Equal(ws.Banks, library.LibraryChildren.Libraries.Single().Url.AbsoluteString);
 
-        ws.WriteTxt("Diubah", "Baru sekali");
+        ws.WriteTxt("Diubah", "Baru");
         File.Delete(ws.PathIn("database", "txt", "Dihapus.txt"));
         var (output, _) = TestWorkspace.RunMain(ws.Root, ws.ProPresenter, "--compile");
 
         Assert.Contains("Baru/diubah: 1 | Dilewati (unchanged): 1", output);
-        Assert.Contains("Baru sekali", TestWorkspace.RtfOf(Path.Combine(ws.Banks, "Diubah.pro")));
+        Assert.Contains("Baru", TestWorkspace.RtfOf(Path.Combine(ws.Banks, "Diubah.pro")));
         Assert.False(File.Exists(ws.PathIn("database", "pro", "Dihapus.pro")));
         Assert.False(File.Exists(Path.Combine(ws.Banks, "Dihapus.pro")));
     }
