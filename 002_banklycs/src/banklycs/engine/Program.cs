@@ -345,7 +345,7 @@ internal partial class Program
                 if (libBanks != null)
                 {
                     string libCopyFile = Path.Combine(libBanks, baseName + ".pro");
-                    if (!File.Exists(libCopyFile) || !File.ReadAllBytes(libCopyFile).AsSpan().SequenceEqual(File.ReadAllBytes(proTargetFile)))
+                    if (needsCompile || !File.Exists(libCopyFile) || new FileInfo(libCopyFile).Length != new FileInfo(proTargetFile).Length)
                     {
                         File.Copy(proTargetFile, libCopyFile, overwrite: true);
                         Interlocked.Increment(ref copiedCount);
