@@ -159,7 +159,7 @@ public static class StudioServer
                     string category = reader.IsDBNull(4) ? "ID" : reader.GetString(4);
 
                     string baseName = Path.GetFileNameWithoutExtension(filename);
-                    string search_index = $"{title} {artist} {baseName}".ToLowerInvariant();
+                    string searchIndex = $"{title} {artist} {baseName}".ToLowerInvariant();
 
                     list.Add(new SongCatalogItem
                     {
@@ -168,7 +168,7 @@ public static class StudioServer
                         title = title,
                         artist = artist,
                         category = string.IsNullOrEmpty(category) ? DetermineCategory(baseName) : category,
-                        search_index = search_index
+                        search_index = searchIndex
                     });
                 }
             }
@@ -199,7 +199,7 @@ public static class StudioServer
                     }
 
                     string category = DetermineCategory(baseName);
-                    string search_index = $"{songTitle} {artist} {baseName}".ToLowerInvariant();
+                    string searchIndex = $"{songTitle} {artist} {baseName}".ToLowerInvariant();
 
                     list.Add(new SongCatalogItem
                     {
@@ -208,7 +208,7 @@ public static class StudioServer
                         title = songTitle,
                         artist = artist,
                         category = category,
-                        search_index = search_index
+                        search_index = searchIndex
                     });
                 }
                 list.Sort((a, b) => string.Compare(a.title, b.title, StringComparison.OrdinalIgnoreCase));
@@ -826,7 +826,7 @@ public static class StudioServer
                     var items = new List<object>();
 
                     // 1. Pindai file Theme yang diekspos ProPresenter
-                    var vault = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var themeFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     if (!string.IsNullOrEmpty(ProPresenterDir))
                     {
                         string themesDir = Path.Combine(ProPresenterDir, "Themes");
@@ -836,7 +836,7 @@ public static class StudioServer
                             {
                                 foreach (var f in Directory.EnumerateFiles(themesDir, "Theme", SearchOption.AllDirectories))
                                 {
-                                    vault.Add(f);
+                                    themeFiles.Add(f);
                                 }
                             }
                             catch (Exception ex) { Console.WriteLine($"[WARN] Theme scan error: {ex.Message}"); }
@@ -844,14 +844,14 @@ public static class StudioServer
                     }
 
                     // 2. Fallback: tema bawaan Banklycs bila tidak ada tema ditemukan
-                    if (vault.Count == 0)
+                    if (themeFiles.Count == 0)
                     {
                         string embedded = Path.Combine(ProjectRoot, "engine", "ThemeTemplate");
-                        if (File.Exists(embedded)) vault.Add(embedded);
+                        if (File.Exists(embedded)) themeFiles.Add(embedded);
                     }
 
                     // 3. Parse semua slide dari semua tema valid
-                    foreach (var f in vault)
+                    foreach (var f in themeFiles)
                     {
                         try
                         {
@@ -890,14 +890,14 @@ public static class StudioServer
 
                     bool hasCMGSans = FileExistsInFonts("CMGSans-Bold.ttf");
                     bool hasTimesNew = FileExistsInFonts("Times New Normal Regular.ttf") || FileExistsInFonts("TimesNewNormal-Regular.ttf");
-                    bool hasTerangExtra = File.Exists(Path.Combine(fontsDir, "times.ttf"));
+                    bool hasTimesNormal = File.Exists(Path.Combine(fontsDir, "times.ttf"));
                     bool hasArial = FileExistsInFonts("arial.ttf");
 
                     SendJson(req, res, new
                     {
                         active = Banklycs.Program.ActiveSlideTemplateName,
                         has_cmg = hasCMGSans,
-                        has_times_normal = hasTerangExtra,
+                        has_times_normal = hasTimesNormal,
                         has_times_new_normal = hasTimesNew,
                         has_arial = hasArial,
                         items = items,
@@ -1326,11 +1326,11 @@ public static class StudioServer
                         string nmNorm = nm;
                         if (nmNorm.EndsWith(".pro", StringComparison.OrdinalIgnoreCase)) nmNorm = nmNorm.Substring(0, nmNorm.Length - 4);
                         else if (nmNorm.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) nmNorm = nmNorm.Substring(0, nmNorm.Length - 4);
-                        string val_safe = SanitizeDiskFileName(nmNorm);
+                        string safeName = SanitizeDiskFileName(nmNorm);
                         
                         try 
                         {
-                            string check = Path.GetFullPath(Path.Combine(banksDir, val_safe + ".pro"));
+                            string check = Path.GetFullPath(Path.Combine(banksDir, safeName + ".pro"));
                             if (!IsUnder(check, banksDir))
                             {
                                 SendProblem(req, res, 400, "Invalid Song Name", $"Nama lagu tidak valid: {s}");
@@ -1445,10 +1445,10 @@ public static class StudioServer
                                     else
                                     {
                                         // Prioritas 4: fallback salin template statis
-                                        string source_pro = Path.Combine(ProDir, destPro);
-                                        if (File.Exists(source_pro))
+                                        string sourcePro = Path.Combine(ProDir, destPro);
+                                        if (File.Exists(sourcePro))
                                         {
-                                            File.Copy(source_pro, destProPath, overwrite: true);
+                                            File.Copy(sourcePro, destProPath, overwrite: true);
                                             injected = true;
                                         }
                                     }
