@@ -366,7 +366,7 @@ public static class StudioServer
                 if (!string.IsNullOrWhiteSpace(t))
                 {
                     Program.ActiveSlideTemplateName = t.Trim();
-                    Banklycs.Program.ResetThemeCache();
+                    Program.ResetThemeCache();
                 }
             }
         }
@@ -895,7 +895,7 @@ public static class StudioServer
 
                     SendJson(req, res, new
                     {
-                        active = Banklycs.Program.ActiveSlideTemplateName,
+                        active = Program.ActiveSlideTemplateName,
                         has_cmg = hasCMGSans,
                         has_times_normal = hasTimesNormal,
                         has_times_new_normal = hasTimesNew,
@@ -1235,7 +1235,7 @@ public static class StudioServer
                             if (!string.IsNullOrWhiteSpace(slideName))
                             {
                                 Program.ActiveSlideTemplateName = slideName.Trim();
-                                Banklycs.Program.ResetThemeCache();
+                                Program.ResetThemeCache();
                                 SaveAppConfig();
                             }
                         }
@@ -1425,7 +1425,7 @@ public static class StudioServer
 
                             if (!string.IsNullOrEmpty(content))
                             {
-                                injected = Banklycs.Program.CompileAndSaveSong(
+                                injected = Program.CompileAndSaveSong(
                                     actualTitle, content, destProPath,
                                     ProjectRoot, ProPresenterDir, ResolveStyle(parsedReq.styles, targetTitle));
                             }
@@ -1439,7 +1439,7 @@ public static class StudioServer
                                     if (IsUnder(diskCandidate, dbFull) && File.Exists(diskCandidate))
                                     {
                                         content = File.ReadAllText(diskCandidate, Encoding.UTF8);
-                                        injected = Banklycs.Program.CompileAndSaveSong(actualTitle, content, destProPath,
+                                        injected = Program.CompileAndSaveSong(actualTitle, content, destProPath,
                                             ProjectRoot, ProPresenterDir, ResolveStyle(parsedReq.styles, targetTitle));
                                     }
                                     else
@@ -1488,7 +1488,7 @@ public static class StudioServer
                         // Tulis playlist hanya jika pengguna mengisi nama (opsional / compile-only)
                         if (playlistTargetFiles.Count > 0 && !string.IsNullOrWhiteSpace(parsedReq.name))
                         {
-                            Banklycs.Program.CreatePlaylistDirect(
+                            Program.CreatePlaylistDirect(
                                 libraryPlaylistPath, parsedReq.name, playlistTargetFiles, banksDir);
                         }
 

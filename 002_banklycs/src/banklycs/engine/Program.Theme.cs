@@ -6,7 +6,6 @@ using System.Linq;
 using Google.Protobuf;
 using Microsoft.Data.Sqlite;
 using Pro.SerializationInterop.RVProtoData;
-using Banklycs;
 
 namespace Banklycs;
 

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using Pro.SerializationInterop.RVProtoData;
 using Google.Protobuf;
 using Microsoft.Data.Sqlite;
-using Banklycs;
 
 namespace Banklycs;
 
