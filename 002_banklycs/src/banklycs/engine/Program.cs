@@ -278,7 +278,7 @@ internal partial class Program
             manifestPath = Path.Combine(rootPath, "Engine", "compile_manifest.json");
 
         // --full = rebuild total, abaikan manifest lama
-        if (args.Any(a => a.Equals("--full", StringComparison.OrdinalIgnoreCase)))
+        if (fullRebuild)
         {
             // Bersihkan juga file .pro yang TXT-nya sudah tidak ada (fix orphan .pro)
             foreach (var stale in Directory.GetFiles(proBanksDir, "*.pro"))
@@ -288,13 +288,11 @@ internal partial class Program
         }
 
         string[] bankFiles = Directory.GetFiles(bankDir, "*.txt", SearchOption.AllDirectories);
-        string manifestFile = manifestPath;
-        bool isFullRebuild = args.Any(a => a.Equals("--full", StringComparison.OrdinalIgnoreCase));
 
-        var oldManifest = LoadManifest(manifestFile);
+        var oldManifest = LoadManifest(manifestPath);
         var newManifest = new Dictionary<string, string>();
         long skipCount = 0;
-        bool incremental = !isFullRebuild && oldManifest.Count > 0;
+        bool incremental = !fullRebuild && oldManifest.Count > 0;
 
         Console.WriteLine($"\n[2/3] Mengompilasi Master BANKS ({bankFiles.Length} Lagu menggunakan '{slidePraise.Name}')...");
         if (incremental) Console.WriteLine("     Mode INCREMENTAL: lagu yang tidak berubah dilewati (pakai --full untuk rebuild total).");
@@ -402,12 +400,12 @@ internal partial class Program
         }
 
         if (processedCount > 0 || !incremental || errors.Count > 0)
-            SaveManifest(manifestFile, newManifest);
+            SaveManifest(manifestPath, newManifest);
 
         // 3. Bersihkan Playlist ProPresenter HANYA pada FULL REBUILD (--full).
         //    Incremental TIDAK menyentuh playlist hasil export .ppl — playlist komputer ini
         //    tetap apa adanya dan aman antar mesin.
-        if (proRootDir != null && isFullRebuild)
+        if (proRootDir != null && fullRebuild)
         {
             Console.WriteLine("\n[3/3] Membersihkan Playlist ProPresenter (HANYA pada REBUILD Penuh)...");
             string playlistLibrary = Path.Combine(proRootDir, "Playlists", "Library");
@@ -551,7 +549,6 @@ internal partial class Program
                 workspaceRoot = request.Workspace;
             else
             {
-                workspaceRoot = null;
                 string start = AppContext.BaseDirectory;
                 for (int i = 0; i < 4 && start != null; i++)
                 {
