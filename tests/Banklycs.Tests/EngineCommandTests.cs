@@ -135,7 +135,7 @@ public class EngineCommandTests
     }
 
     [Fact]
-    public void Create_playlist_registers_the_songs_and_refuses_an_empty_list()
+    public void Create_playlist_registers_the_songs_and_fails_on_an_empty_list_or_an_unwritable_playlist()
     {
         using var ws = new TestWorkspace();
         Environment.SetEnvironmentVariable("BANKLYCS_PROPRESENTER_DIR", ws.ProPresenter);
@@ -157,5 +157,9 @@ public class EngineCommandTests
         Assert.Equal(ws.PathIn("database", "pro", "Kasih.pro"), playlist.Items.Items[0].Presentation.DocumentPath.AbsoluteString);
         Assert.True(Program.DeletePlaylist(ws.PlaylistLibrary, "minggu"));
         Assert.False(Program.DeletePlaylist(ws.PlaylistLibrary, "minggu"));
+
+        File.Delete(ws.PlaylistLibrary);
+        Directory.CreateDirectory(ws.PlaylistLibrary);
+        Assert.Equal(1, TestWorkspace.RunMain("create-playlist", json).exitCode);
     }
 }

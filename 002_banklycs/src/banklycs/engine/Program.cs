@@ -664,7 +664,7 @@ internal partial class Program
             WriteAllBytesAtomic(playlistDocPath, docBytes);
             Console.WriteLine($"[OK] Playlist '{playlistName}' berhasil didaftarkan ke ProPresenter ({songFileNames.Count} lagu)!");
         }
-        catch (Exception ex) { Console.WriteLine($"[ERROR] Gagal membuat playlist: {ex.Message}"); }
+        catch (Exception ex) { Console.WriteLine($"[ERROR] Gagal membuat playlist: {ex.Message}"); throw; }
     }
 
     private static Color GetGroupColor(string groupName)
