@@ -169,7 +169,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task Themes_list_the_banklycs_slides_and_select_saves_the_active_one()
+    public async Task Themes_list_the_banklycs_slides_select_saves_the_active_one_and_invalid_json_is_400()
     {
         var (_, themes) = await _server.Get("/api/themes");
         Assert.Contains("Banklycs:Lyric - Worship", themes.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetString()));
@@ -181,6 +181,7 @@ public class StudioServerTests : IClassFixture<ServerFixture>
             Assert.Equal("Lyric - Worship", selected.GetProperty("slide").GetString());
             Assert.Equal("Lyric - Worship", (await _server.Get("/api/themes")).body.GetProperty("active").GetString());
             Assert.Equal("Lyric - Worship", JsonDocument.Parse(File.ReadAllText(_server.ConfigPath)).RootElement.GetProperty("active_theme").GetString());
+            Assert.Equal(400, (await _server.Json(HttpMethod.Post, "/api/themes/select", "{tidak valid")).status);
         }
         finally
         {

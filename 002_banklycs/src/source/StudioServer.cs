@@ -1240,7 +1240,7 @@ public static class StudioServer
                             }
                         }
                     }
-                    catch (Exception ex) { Console.WriteLine($"[WARN] Gagal parse JSON tema: {ex.Message}"); }
+                    catch (Exception ex) { Console.WriteLine($"[WARN] Gagal parse JSON tema: {ex.Message}"); SendProblem(req, res, 400, "Bad Request", "JSON tema tidak valid: " + ex.Message); return; }
 
                     SendJson(req, res, new { ok = true, slide = Program.ActiveSlideTemplateName });
                     return;
