@@ -11,7 +11,7 @@ namespace Banklycs;
 
 internal partial class Program
 {
-    private static Template.Types.Slide s_baseSlideTemplate = null;
+    private static volatile Template.Types.Slide s_baseSlideTemplate = null;
     private static Template.Types.Document s_themeDocFull = null;
     private static ApplicationInfo s_appInfo = null;
     private static readonly object s_themeLock = new object();
@@ -113,7 +113,6 @@ internal partial class Program
                     return false;
                 }
 
-                s_baseSlideTemplate = chosen;
                 s_appInfo = chosenInfo;
                 s_themeDocFull = chosenDoc;
                 var (font, pt, bold) = ParseTemplateRtfTypo(chosen);
@@ -121,6 +120,7 @@ internal partial class Program
                 s_tplFontPt = pt;
                 s_tplBold = bold;
                 s_tplFile = chosenFile;
+                s_baseSlideTemplate = chosen;
                 Console.WriteLine($"[THEME] Loaded slide '{chosen.Name}' from {chosenFile} | font={s_tplFont} pt={s_tplFontPt} bold={s_tplBold}");
                 return true;
             }
